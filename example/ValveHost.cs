@@ -25,9 +25,9 @@ var wiring = args[0].Split(',').ToDictionary(port => port, _ => new IoPoint());
 var parameters = new Dictionary<string, string> { ["feedbackTimeoutMs"] = args[1] };
 var valve = DeviceTree.Assemble(provider, "SolenoidValve", "V1", parameters, wiring);
 ValveBody.Attach(wiring["Open"], wiring.GetValueOrDefault("OpenSensor"), wiring.GetValueOrDefault("CloseSensor"), int.Parse(args[2]));
+var actions = (IProcessValveActions)valve;
 foreach (var command in args.Skip(3))
 {
-    var actions = (IProcessValveActions)valve;
     var ctx = new ActionCtx(new());
     var result = await (command == "open" ? actions.Open(ctx, default) : actions.Close(ctx, default));
     Console.WriteLine($"{command}: {result.Status} {result.ErrorCode} {result.Message}");
