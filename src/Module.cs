@@ -1,9 +1,13 @@
 using Microsoft.Extensions.DependencyInjection;
+using Plugin.Component.Valve.Parts;
 using SDM.Equipment.Parts;
 using SDM.Plugin.Abstractions;
 using SDM.Plugin.SDK;
 using SDM.Plugin.SDK.Registration;
 using System;
+using System.Collections.Generic;
+using System.Threading;
+using System.Threading.Tasks;
 
 namespace Plugin.Component.Valve;
 
@@ -19,17 +23,17 @@ public class ValveModule : PluginEntryBase
         LoadOrder = 30
     };
 
-    protected override System.Threading.Tasks.Task OnInitializedAsync(IServiceProvider scope, System.Threading.CancellationToken ct)
+    protected override Task OnInitializedAsync(IServiceProvider scope, CancellationToken ct)
     {
         // Initialization only logs; wiring and parameters come from the device tree, not from this
         // module.
         Logger?.Info("阀门插件初始化完成（部件模型：设备树 SolenoidValve）");
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
-    public override System.Threading.Tasks.Task StopAsync(System.Threading.CancellationToken ct)
+    public override Task StopAsync(CancellationToken ct)
     {
-        return System.Threading.Tasks.Task.CompletedTask;
+        return Task.CompletedTask;
     }
 
     /// <summary>把部件类型提供器登记进 DI（设备树按 Type="SolenoidValve" 装配）。</summary>
@@ -52,8 +56,8 @@ public sealed class ValvePartTypeProvider : IPartTypeProvider
     /// </summary>
     private static readonly PartTypeDescriptor[] Types =
     {
-        new("SolenoidValve", typeof(Plugin.Component.Valve.Parts.SolenoidValve), "电磁阀（单控/双控）")
+        new("SolenoidValve", typeof(SolenoidValve), "电磁阀（单控/双控）")
     };
 
-    public System.Collections.Generic.IReadOnlyList<PartTypeDescriptor> PartTypes => Types;
+    public IReadOnlyList<PartTypeDescriptor> PartTypes => Types;
 }
